@@ -1,5 +1,5 @@
 using ScoreboardConnectLib.Helpers;
-using ScoreboardConnectLib.Worker;
+using static ScoreboardConnectLib.Worker;
 using System;
 using System.Globalization;
 using System.Windows;

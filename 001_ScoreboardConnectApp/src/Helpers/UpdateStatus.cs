@@ -1,6 +1,9 @@
-namespace ScoreboardConnectApp.Helpers;
+namespace ScoreboardConnectApp;
 
-/// <summary>NoUpdate is another name of UpToDate.</summary>
+/// <summary>
+/// The update check's answer; NoUpdate is another name of UpToDate. It stands in the root
+/// namespace so that App finds it before System.Data's UpdateStatus.
+/// </summary>
 public enum UpdateStatus
 {
     UpToDate,

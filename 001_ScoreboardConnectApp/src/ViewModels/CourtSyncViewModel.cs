@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Data;
 using TP;
 using Court = ScoreboardLiveApi.Court;
+using Tournament = TP.Tournament;
 using Worker = ScoreboardConnectLib.Worker;
 
 namespace ScoreboardConnectApp.ViewModels

@@ -96,7 +96,7 @@ namespace ScoreboardConnectApp.ViewModels
             // Without a key store no dialog opens and nothing changes.
             if (App.Current is not App app || app.KeyStore is null) return;
 
-            var dialog = new SettingsDialog(Settings, app.KeyStore, allowTournamentSelection: false)
+            var dialog = new SettingsDialog(Settings, app.KeyStore, debugMode: false)
             {
                 Owner = Application.Current.MainWindow
             };

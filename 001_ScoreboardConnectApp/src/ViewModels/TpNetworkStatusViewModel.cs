@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ScoreboardConnectApp.Helpers;
 using ScoreboardConnectLib;
-using ScoreboardConnectLib.Worker;
+using static ScoreboardConnectLib.Worker;
 using ScoreboardConnectLib.Workers;
 using System;
 using System.Threading;
