@@ -143,7 +143,7 @@ namespace ScoreboardConnectLib.Workers
 
                 ApiSetup = null;
                 m_courts = [];
-                ConnectLogger.Singleton.Error($"Could not connect to {url}: {ex.Message}", ex);
+                OnWorkerError(new WorkerException($"Could not connect to {url}: {ex.Message}", ex) { NotifyUser = true, Caption = "Live scoring server" });
                 Status = WorkerStatus.Disconnected;
             }
         }

@@ -65,22 +65,26 @@ namespace ScoreboardConnectLib.Tests
         }
 
         [Fact]
-        public async Task UnknownDevice_IsLoggedWithTheServersAnswer()
+        public async Task UnknownDevice_IsLoggedWithTheServersAnswerAndShownToTheUser()
         {
             var entries = new List<ConnectLogger.LogEntry>();
             EventHandler<ConnectLogger.LogEntry> collect = (_, entry) => { lock (entries) entries.Add(entry); };
             ConnectLogger.Singleton.Message += collect;
             try
             {
-                var factory = await m_standIns.StartFactory(new Device { UnitID = 1, DeviceCode = "unknown" });
-                await StandIns.Until(() => { lock (entries) return entries.Any(e => e.Exception is ScoreboardLiveApiException); });
+                var errors = new List<(Worker, Exceptions.WorkerException)>();
+                var factory = await m_standIns.StartFactory(new Device { UnitID = 1, DeviceCode = "unknown" },
+                    beforeStart: manager => manager.SubscribeToErrors((worker, error) => { lock (errors) errors.Add((worker, error)); }));
+                var api = factory.Manager.GetWorkerInstance<ScoreboardApiCommunicator>()!;
+                await StandIns.Until(() => { lock (errors) return errors.Count > 0 && api.Status == WorkerStatus.Disconnected; });
                 await factory.Manager.StopAllAsync();
 
+                Assert.Same(api, errors[0].Item1);
+                Assert.True(errors[0].Item2.NotifyUser);
                 ConnectLogger.LogEntry failure;
                 lock (entries)
-                    failure = entries.First(e => e.Exception is ScoreboardLiveApiException);
+                    failure = entries.First(e => e.Exception?.InnerException is ScoreboardLiveApiException);
                 Assert.Equal(ConnectLogger.LogLevels.Error, failure.Level);
-                Assert.Equal(WorkerStatus.Disconnected, factory.Manager.GetWorkerInstance<ScoreboardApiCommunicator>()!.Status);
                 var detail = LogDetailFormatter.Format(failure.Exception);
                 Assert.StartsWith("POST unit → 401 Unauthorized", detail);
                 Assert.Contains("devicecode = unknown", detail);

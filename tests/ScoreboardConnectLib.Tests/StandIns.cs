@@ -64,7 +64,7 @@ namespace ScoreboardConnectLib.Tests
         /// <summary>
         /// A factory fed the settings as the app's start does, then started.
         /// </summary>
-        public async Task<WorkerFactory> StartFactory(Device? device, int tournamentId = 101)
+        public async Task<WorkerFactory> StartFactory(Device? device, int tournamentId = 101, Action<WorkerManager>? beforeStart = null)
         {
             var factory = new WorkerFactory();
             factory.ConfigurationHandler.Device.Value = device;
@@ -72,6 +72,7 @@ namespace ScoreboardConnectLib.Tests
             factory.ConfigurationHandler.TournamentID.Value = tournamentId;
             factory.ConfigurationHandler.ShowCountryFlags.Value = true;
             factory.ConfigurationHandler.UseCountryInsteadOfClub.Value = false;
+            beforeStart?.Invoke(factory.Manager);
             await factory.Manager.StartAllAsync();
             return factory;
         }
