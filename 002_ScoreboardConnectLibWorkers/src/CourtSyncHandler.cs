@@ -69,8 +69,8 @@ namespace ScoreboardConnectLib.Workers
                         cc.CorrelationsChanged += CourtCorrelationChanged;
                     }
 
-                    // Not awaited; any failure inside it is not observed here.
-                    UploadStartState(); // reconcile correlations and state at start for connect unprompted changes
+                    // Not awaited; a failure inside it is logged by the safe runner.
+                    EventTaskRunner.SafeRun(UploadStartState, nameof(CourtSyncHandler) + "." + nameof(UploadStartState)); // reconcile correlations and state at start for connect unprompted changes
                 }
             });
 
@@ -122,8 +122,8 @@ namespace ScoreboardConnectLib.Workers
                 return;
 
             // The returned task is not awaited, so this handler returns before the upload
-            // finishes.
-            UploadCorrelationChange(@event.court, @event.tpCourt);
+            // finishes; a failure is logged by the safe runner.
+            EventTaskRunner.SafeRun(() => UploadCorrelationChange(@event.court, @event.tpCourt), nameof(CourtSyncHandler) + "." + nameof(CourtCorrelationChanged));
         }
 
         private TP.TournamentConverter CreateConverter()

@@ -221,7 +221,9 @@ namespace ScoreboardConnectLib.Tests
                 context.Response.Close();
             });
 
-            Assert.Equal(expected, await new UpdateChecker(3.1, $"http://127.0.0.1:{port}/version.json").CheckAsync());
+            // The current version comes as the app's start gets it: this build's 3.1.2 gives 3.1.
+            Assert.True(AppVersion.TryGetNumeric(out var current));
+            Assert.Equal(expected, await new UpdateChecker(current, $"http://127.0.0.1:{port}/version.json").CheckAsync());
             await serve;
         }
 

@@ -13,15 +13,15 @@ namespace ScoreboardConnectApp.Helpers
         // The version as shown in the title bar; "?" if the attribute is unset.
         public static string Display => Raw ?? "?";
 
-        // Parses the version as a number for comparisons. Fails for any value
-        // that is not a plain number.
+        // Parses major.minor of the version as a number for comparisons; any
+        // further parts are left out.
         public static bool TryGetNumeric(out double version)
         {
             version = 0;
-            // NumberStyles.Any accepts signs, thousands separators and currency; "3.0.0" fails
-            // because of its second dot, while "3.1" gives 3.1.
+            // NumberStyles.Any accepts signs, thousands separators and currency; "3.0.2" gives
+            // 3.0 and "3.1" gives 3.1.
             return Raw != null && double.TryParse(
-                Raw,
+                string.Join('.', Raw.Split('.').Take(2)),
                 NumberStyles.Any,
                 CultureInfo.InvariantCulture,
                 out version);

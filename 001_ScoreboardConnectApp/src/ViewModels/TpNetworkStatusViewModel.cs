@@ -14,10 +14,12 @@ namespace ScoreboardConnectApp.ViewModels
     public partial class TpNetworkStatusViewModel : ObservableObject, IDisposable
     {
         /// <summary>
-        /// Owned only for looking up worker instances; the subscriptions made in the constructor
-        /// are not undone by Dispose.
+        /// Owned only for looking up worker instances; Dispose undoes the subscriptions made in
+        /// the constructor.
         /// </summary>
         private readonly WorkerManager manager;
+        private readonly WorkerManager.WorkerSubscription tpSubscription;
+        private readonly WorkerManager.WorkerSubscription pollerSubscription;
         private readonly DispatcherTimer ticker;
         private DateTime? lastPollTime;
 
@@ -28,8 +30,8 @@ namespace ScoreboardConnectApp.ViewModels
         public TpNetworkStatusViewModel(WorkerManager manager)
         {
             this.manager = manager;
-            manager.Subscribe(new Type[] { typeof(TournamentPlannerNetworkCommunicator) }, OnTpStatusChanged);
-            manager.Subscribe(new Type[] { typeof(AutoPoller) },                            OnPollerStatusChanged);
+            tpSubscription = manager.Subscribe(new Type[] { typeof(TournamentPlannerNetworkCommunicator) }, OnTpStatusChanged);
+            pollerSubscription = manager.Subscribe(new Type[] { typeof(AutoPoller) },                       OnPollerStatusChanged);
 
             // Ticks once a second so the "ago" text keeps moving between polls; PollingComplete
             // alone would leave it frozen.
@@ -120,11 +122,14 @@ namespace ScoreboardConnectApp.ViewModels
         }
 
         /// <summary>
-        /// Stops the timer and unhooks the worker events that were attached in the handlers.
+        /// Stops the timer, ends the status subscriptions and unhooks the worker events that were
+        /// attached in the handlers.
         /// </summary>
         public void Dispose()
         {
             ticker.Stop();
+            tpSubscription.Unsubscribe();
+            pollerSubscription.Unsubscribe();
             var poller = manager.GetWorkerInstance<AutoPoller>();
             if (poller != null)
                 poller.PollingComplete -= OnPollingComplete;
