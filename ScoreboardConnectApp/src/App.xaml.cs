@@ -1,4 +1,3 @@
-using System.Data;
 using System.IO;
 using System.Windows;
 using ScoreboardConnectApp.Dialogs;

@@ -1,8 +1,7 @@
-namespace ScoreboardConnectApp;
+namespace ScoreboardConnectApp.Helpers;
 
 /// <summary>
-/// The update check's answer; NoUpdate is another name of UpToDate. It stands in the root
-/// namespace so that App finds it before System.Data's UpdateStatus.
+/// The update check's answer; NoUpdate is another name of UpToDate.
 /// </summary>
 public enum UpdateStatus
 {
