@@ -18,7 +18,7 @@ public partial class App : Application
 	public WorkerFactory Factory { get; private set;  }
 
 	private static readonly string KeyStoreFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "scoreboardConnectAppKeys.bin");
-	private static readonly string SettingsNewFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "scoreboardConnectSettings.json");
+	private static readonly string SettingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "scoreboardConnectSettings.json");
 
 	protected override async void OnStartup(StartupEventArgs e)
 	{
@@ -70,7 +70,7 @@ public partial class App : Application
 	{
 		if (Settings == null) return;
 		// Save failures are logged rather than thrown to the caller.
-		try { await Settings.Save(SettingsNewFile); }
+		try { await Settings.Save(SettingsFile); }
 		catch (Exception ex) { ConnectLogger.Singleton.Error("Could not save settings", ex); }
 	}
 
@@ -87,7 +87,7 @@ public partial class App : Application
 		{
 			// A missing file and a failed load both fall through to the defaults; only the failure
 			// is logged.
-			if (File.Exists(SettingsNewFile)) return await Settings.Load(SettingsNewFile);
+			if (File.Exists(SettingsFile)) return await Settings.Load(SettingsFile);
 		}
 		catch (Exception ex){ ConnectLogger.Singleton.Error("Could not load settings", ex); }
 		// Fall back to the default server host.

@@ -37,9 +37,9 @@ namespace ScoreboardConnectApp.ViewModels
             };
             // Makes sure the current unit has a setup dictionary before CourtSync gets it. While
             // UnitID is unchanged, PersistCourtSetupAsync fills this same dictionary.
-            if (!Settings.CourtSetup.TryGetValue(Settings.UnitID, out var serverSetup))
-                Settings.CourtSetup[Settings.UnitID] = serverSetup = new();
-            CourtSync.SetSavedCourtSetup(serverSetup);
+            if (!Settings.CourtSetup.TryGetValue(Settings.UnitID, out var unitSetup))
+                Settings.CourtSetup[Settings.UnitID] = unitSetup = new();
+            CourtSync.SetSavedCourtSetup(unitSetup);
             MatchUpdate = new MatchUpdateViewModel(factory.MatchUpdateHandler);
             EventLog = new EventLogViewModel { LogLevel = settings.LogLevel };
 
@@ -77,10 +77,10 @@ namespace ScoreboardConnectApp.ViewModels
             if (correlator is null) return;
 
             var snapshot = correlator.GetSnapshot();
-            if (!Settings.CourtSetup.TryGetValue(Settings.UnitID, out var serverSetup))
-                Settings.CourtSetup[Settings.UnitID] = serverSetup = new();
-            if (!serverSetup.TryGetValue(tournament, out var setup))
-                serverSetup[tournament] = setup = new();
+            if (!Settings.CourtSetup.TryGetValue(Settings.UnitID, out var unitSetup))
+                Settings.CourtSetup[Settings.UnitID] = unitSetup = new();
+            if (!unitSetup.TryGetValue(tournament, out var setup))
+                unitSetup[tournament] = setup = new();
             // Clearing first makes the saved setup an exact copy of the snapshot and drops courts
             // no longer present. A court with no TP court is stored as 0, e.g. {3: 7, 4: 0}.
             setup.Clear();

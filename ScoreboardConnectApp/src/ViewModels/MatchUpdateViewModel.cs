@@ -3,7 +3,7 @@ using ScoreboardConnectLib.Workers;
 
 namespace ScoreboardConnectApp.ViewModels
 {
-    /// <summary>Toggles the TP→Scoreboard match update.</summary>
+    /// <summary>Toggles the match update from the scoreboards into TP.</summary>
     public partial class MatchUpdateViewModel : ObservableObject
     {
         private readonly MatchUpdateHandler handler;
