@@ -53,20 +53,20 @@ namespace ScoreboardConnectLib.Workers
             {
                 if (status == WorkerStatus.Connected)
                 {
-                    var cma = Manager.GetWorkerInstance<CourtMatchAssignmentHandler>();
-                    if (cma != null)
+                    var assignmentHandler = Manager.GetWorkerInstance<CourtMatchAssignmentHandler>();
+                    if (assignmentHandler != null)
                     {
                         // Removing before adding keeps exactly one handler per event when
                         // Connected is reported more than once.
-                        cma.CourtsUpdated -= CourtsUpdated;
-                        cma.CourtsUpdated += CourtsUpdated;
+                        assignmentHandler.CourtsUpdated -= CourtsUpdated;
+                        assignmentHandler.CourtsUpdated += CourtsUpdated;
                     }
 
-                    var cc = Manager.GetWorkerInstance<CourtCorrelator>();
-                    if (cc != null)
+                    var correlator = Manager.GetWorkerInstance<CourtCorrelator>();
+                    if (correlator != null)
                     {
-                        cc.CorrelationsChanged -= CourtCorrelationChanged;
-                        cc.CorrelationsChanged += CourtCorrelationChanged;
+                        correlator.CorrelationsChanged -= CourtCorrelationChanged;
+                        correlator.CorrelationsChanged += CourtCorrelationChanged;
                     }
 
                     // Not awaited; a failure inside it is logged by the safe runner.
@@ -82,13 +82,13 @@ namespace ScoreboardConnectLib.Workers
             m_statusSubscription?.Unsubscribe();
             m_statusSubscription = null;
 
-            var cma = Manager.GetWorkerInstance<CourtMatchAssignmentHandler>();
-            if (cma != null)
-                cma.CourtsUpdated -= CourtsUpdated;
+            var assignmentHandler = Manager.GetWorkerInstance<CourtMatchAssignmentHandler>();
+            if (assignmentHandler != null)
+                assignmentHandler.CourtsUpdated -= CourtsUpdated;
 
-            var cc = Manager.GetWorkerInstance<CourtCorrelator>();
-            if (cc != null)
-                cc.CorrelationsChanged -= CourtCorrelationChanged;
+            var correlator = Manager.GetWorkerInstance<CourtCorrelator>();
+            if (correlator != null)
+                correlator.CorrelationsChanged -= CourtCorrelationChanged;
 
             return Task.CompletedTask;
         }
@@ -102,7 +102,7 @@ namespace ScoreboardConnectLib.Workers
         /// While sync is disabled, court changes are dropped, not queued; the next Connected status
         /// replays the full state through UploadStartState.
         /// </summary>
-        private void CourtsUpdated(object? sender, IEnumerable<CourtMatchAssignment> cma)
+        private void CourtsUpdated(object? sender, IEnumerable<CourtMatchAssignment> assignments)
         {
             if (!EnableSync)
                 return;
@@ -111,7 +111,7 @@ namespace ScoreboardConnectLib.Workers
             // for several courts keep their order.
             EventTaskRunner.SafeRun(async () =>
             {
-                foreach (var courtMatchAssignment in cma)
+                foreach (var courtMatchAssignment in assignments)
                     await UploadCourtChanges(courtMatchAssignment.Tournament, courtMatchAssignment.Court, courtMatchAssignment.Match);
             }, nameof(CourtSyncHandler) + "." + nameof(CourtsUpdated));
         }
@@ -175,10 +175,10 @@ namespace ScoreboardConnectLib.Workers
             // Prefers the tournament's current copy of the court so its TpMatchID is fresh; falls
             // back to the event's court if the ID is not found. A null tpCourt looks up -1 and
             // ends at the null check below, which clears the scoreboard court.
-            TP.Court nonNullTpCourt = (tournament.FindCourtByID(tpCourt?.ID ?? -1) as TP.Court) ?? tpCourt!;
+            var currentTpCourt = tournament.FindCourtByID(tpCourt?.ID ?? -1) ?? tpCourt;
 
             // A TpMatchID of zero or less means no match on the court.
-            var tpMatch = (nonNullTpCourt != null && nonNullTpCourt.TpMatchID > 0) ? tournament.FindMatchByID(nonNullTpCourt.TpMatchID) : null;
+            var tpMatch = (currentTpCourt != null && currentTpCourt.TpMatchID > 0) ? tournament.FindMatchByID(currentTpCourt.TpMatchID) : null;
 
             if (tpMatch != null)
             {
@@ -241,24 +241,21 @@ namespace ScoreboardConnectLib.Workers
 
             var tpTournament = await tpCommunicator.GetCurrentTournament(false, CancellationToken);
 
-            foreach (var sbCourt in courtSetup)
+            foreach (var correlation in courtSetup)
             {
-                if (sbCourt.Value != null)
+                if (correlation.Value != null)
                 {
                     TP.Match? tpMatch = null;
-                    if (sbCourt.Value != null)
-                    {
-                        var tpCourt = tpTournament.FindCourtByID(sbCourt.Value.ID);
-                        if (tpCourt?.TpMatchID > 0)
-                            tpMatch = tpTournament.FindMatchByID(tpCourt.TpMatchID);
-                    }
+                    var tpCourt = tpTournament.FindCourtByID(correlation.Value.ID);
+                    if (tpCourt?.TpMatchID > 0)
+                        tpMatch = tpTournament.FindMatchByID(tpCourt.TpMatchID);
                     if (tpMatch != null)
                     {
-                        await MatchOnCourt(scoreboardApi, sbTournament, tpTournament, sbCourt.Key, tpMatch);
+                        await MatchOnCourt(scoreboardApi, sbTournament, tpTournament, correlation.Key, tpMatch);
                     }
                     else
                     {
-                        await ClearCourt(scoreboardApi, sbCourt.Key);
+                        await ClearCourt(scoreboardApi, correlation.Key);
                     }
                 }
             }
@@ -363,7 +360,6 @@ namespace ScoreboardConnectLib.Workers
             }
 
             ConnectLogger.Singleton.Log(Helpers.ConnectLogger.LogLevels.Log, $"Match {sbMatch.MatchID} is now on court {sbCourt.Name} ({sbCourt.Venue?.Name})");
-            return;
         }
 
         private async Task<ScoreboardLiveApi.Match?> CreateOnTheFlySBMatch(ScoreboardApiCommunicator api, TP.Match tpMatch, TP.Event tpEvent, string tag)
