@@ -47,7 +47,7 @@ namespace ScoreboardConnectApp.Helpers
             sb.AppendLine();
 
             sb.AppendLine("SENT:");
-            if (ex.RequestParameters is { Count: > 0 } p)
+            if (ex.RequestParameters is { Count: > 0 })
             {
                 foreach (var kvp in ex.RequestParameters)
                     sb.Append("  ").Append(kvp.Key).Append(" = ").AppendLine(kvp.Value ?? string.Empty);

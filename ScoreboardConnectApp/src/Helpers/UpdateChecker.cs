@@ -50,10 +50,6 @@ public class UpdateChecker
 
             return Compare(remote);
         }
-        catch (TaskCanceledException)
-        {
-            return UpdateStatus.CheckFailed;
-        }
         catch
         {
             return UpdateStatus.CheckFailed;
