@@ -56,8 +56,8 @@ namespace ScoreboardConnectApp.ViewModels
                     comms.TournamentUpdate += OnTpTournamentUpdate;
                     try
                     {
-                        var tp = await comms.GetCurrentTournament(deviceOnly: false, CancellationToken.None);
-                        TournamentName = tp?.TournamentSettings?.TournamentName;
+                        var tournament = await comms.GetCurrentTournament(deviceOnly: false, CancellationToken.None);
+                        TournamentName = tournament?.TournamentSettings?.TournamentName;
                     }
                     catch
                     {
